@@ -29,7 +29,7 @@ namespace RUCS2017DatasourceTextFile
         {
           foreach (var l in lines)
           {
-            aList.Add(GetLineColumns(l));
+            aList.Add(GetDelimitedDataFromLine(l, mSettings.BracketPair));
           }
           aIndex += lines.Count();
           return true;

@@ -48,6 +48,15 @@ namespace RUCS2017DatasourceTextFile.Tests
     }
 
     [Fact]
+    public void QuotedRecordsUnderUnquotedHeaderLine()
+    {
+      var datasource = Initialize("Name,Phone,City\n\"Doe, John\",\"0612345678\",\"Amsterdam\"\n\"Jane\",\"020-1234567\",\"Utrecht\"\n");
+      Assert.Equal(new[] { "Name", "Phone", "City" }, datasource.Fields.Select(f => f.FieldLabel));
+      Assert.Equal(TDatasourceFieldTypeEnum.PhoneNumber, datasource.Fields[1].FieldType);
+      Assert.Equal(new[] { "Doe, John|0612345678|Amsterdam", "Jane|020-1234567|Utrecht" }, datasource.GetRecords(100).Select(r => string.Join("|", r)));
+    }
+
+    [Fact]
     public void Utf8FileWithByteOrderMark()
     {
       var datasource = Initialize("Naam;Plaats\nJosé;Zürich\n", new UTF8Encoding(true));
