@@ -237,8 +237,16 @@ namespace RUCS2017DatasourceTextFile
       if (bom[0] == 0xff && bom[1] == 0xfe) return Encoding.Unicode; //UTF-16LE
       if (bom[0] == 0xfe && bom[1] == 0xff) return Encoding.BigEndianUnicode; //UTF-16BE
       if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return Encoding.UTF32;
-      //Default to ASCII
-      return Encoding.ASCII;
+      //Default to UTF-8 when the whole file decodes as such, else to ANSI (Windows-1252)
+      try
+      {
+        File.ReadLines(aFileName, new UTF8Encoding(false, true)).Count();
+        return Encoding.UTF8;
+      }
+      catch (DecoderFallbackException)
+      {
+        return CodePagesEncodingProvider.Instance.GetEncoding(1252);
+      }
     }
 
     protected bool DetectIfFirstLineContainsHeader()
@@ -272,7 +280,7 @@ namespace RUCS2017DatasourceTextFile
         bool eof = false;
         while (!eof)
         {
-          if (aBracketPair != null && line[pos] == aBracketPair.StartDelimiter)
+          if (aBracketPair != null && pos < line.Length && line[pos] == aBracketPair.StartDelimiter)
           {
               end = line.IndexOf(aBracketPair.EndDelimiter, pos + 1);
               if (end > pos) // Valid Text Field 

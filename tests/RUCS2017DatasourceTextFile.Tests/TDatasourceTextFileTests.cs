@@ -50,18 +50,21 @@ namespace RUCS2017DatasourceTextFile.Tests
     [Fact]
     public void QuotedRecordsUnderUnquotedHeaderLine()
     {
-      var datasource = Initialize("Name,Phone,City\n\"Doe, John\",\"0612345678\",\"Amsterdam\"\n\"Jane\",\"020-1234567\",\"Utrecht\"\n");
+      var datasource = Initialize("Name,Phone,City\n\"Doe, John\",\"0612345678\",\"Amsterdam\"\n\"Jane\",\"020-1234567\",\"Utrecht\"\n\"Piet\",\"0101234567\",\n");
       Assert.Equal(new[] { "Name", "Phone", "City" }, datasource.Fields.Select(f => f.FieldLabel));
       Assert.Equal(TDatasourceFieldTypeEnum.PhoneNumber, datasource.Fields[1].FieldType);
-      Assert.Equal(new[] { "Doe, John|0612345678|Amsterdam", "Jane|020-1234567|Utrecht" }, datasource.GetRecords(100).Select(r => string.Join("|", r)));
+      Assert.Equal(new[] { "Doe, John|0612345678|Amsterdam", "Jane|020-1234567|Utrecht", "Piet|0101234567" }, datasource.GetRecords(100).Select(r => string.Join("|", r)));
     }
 
     [Fact]
-    public void Utf8FileWithByteOrderMark()
+    public void EncodingWithOrWithoutByteOrderMark()
     {
-      var datasource = Initialize("Naam;Plaats\nJosé;Zürich\n", new UTF8Encoding(true));
-      Assert.Equal(new[] { "Naam", "Plaats" }, datasource.Fields.Select(f => f.FieldLabel));
-      Assert.Equal(new[] { "José", "Zürich" }, datasource.GetRecords(100).Single());
+      foreach (var encoding in new[] { new UTF8Encoding(true), new UTF8Encoding(false), Encoding.Latin1 })
+      {
+        var datasource = Initialize("Naam;Plaats\nJosé;Zürich\n", encoding);
+        Assert.Equal(new[] { "Naam", "Plaats" }, datasource.Fields.Select(f => f.FieldLabel));
+        Assert.Equal(new[] { "José", "Zürich" }, datasource.GetRecords(100).Single());
+      }
     }
   }
 }
