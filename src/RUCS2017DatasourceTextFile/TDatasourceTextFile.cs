@@ -69,28 +69,28 @@ namespace RUCS2017DatasourceTextFile
           {
             if (columns.Length > aColumn)
             {
-              FireLogEvent(TDatasourceLogLevelEnum.Verbose, string.Format("Column {0} {1}", aColumn, columns[aColumn].ToString()));
+              FireLogEvent(TDatasourceLogLevelEnum.Verbose, string.Format("Column {0} {1}", aColumn, columns[aColumn]));
               string label = columns[aColumn].ToLower();
               if (label.Contains("id") || label.Contains("code") || label.Contains("date") || label.Contains("datum"))
               {
-                FireLogEvent(TDatasourceLogLevelEnum.Verbose, string.Format("Column probably contains an id or code."));
+                FireLogEvent(TDatasourceLogLevelEnum.Verbose, "Column probably contains an id or code.");
                 return false;
               }
               if (label.Contains("phone") || label.Contains("fax") || label.Contains("mobile") || label.Contains(" number") || label.Contains("telefoon")  || label.Contains(" nummer"))
               {
-                FireLogEvent(TDatasourceLogLevelEnum.Verbose, string.Format("Column most likely contains phonenumbers."));
+                FireLogEvent(TDatasourceLogLevelEnum.Verbose, "Column most likely contains phonenumbers.");
                 return true;
               }
             }
           }
         }
         int phoneCount = lines.Skip(startLine)
-          .Select(l => this.GetDelimitedDataFromLine(l, mSettings.BracketPair)) // Decompose
+          .Select(l => GetDelimitedDataFromLine(l, mSettings.BracketPair)) // Decompose
           .Where(d => d != null) // Only valid
           .Where(e => e.Length > aColumn) // Count lines that have the columns
           .Select(e => IsPhoneNumber(e[aColumn]))
           .Count(b => b);
-        var ratio = (int)System.Math.Round(((double)100 * phoneCount) / totalLines);
+        var ratio = (int)Math.Round(100.0 * phoneCount / totalLines);
 
         FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Column {0}: phonenumbers={1}, lines={2} is {3}%, minimum {4}% .", aColumn, phoneCount, totalLines, ratio, 10));
 
@@ -187,7 +187,7 @@ namespace RUCS2017DatasourceTextFile
           .Skip(startLine)
           .Count(l => l.StartsWith(bracketPair.StartDelimiter.ToString()) && l.EndsWith(bracketPair.EndDelimiter.ToString()));
 
-        var ratio = (int)System.Math.Round(((double)100 * linesContainBracketPairs) / totalLines);
+        var ratio = (int)Math.Round(100.0 * linesContainBracketPairs / totalLines);
         FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Test Bracket delimiter={0}, linesContainBracketPairs={1}, lines={2} is {3}%, minimum {4}% .",
           JsonConvert.SerializeObject(bracketPair), linesContainBracketPairs, totalLines, ratio, 20));
         if (ratio >= 20)
@@ -196,7 +196,7 @@ namespace RUCS2017DatasourceTextFile
           return bracketPair;
         }
       }
-      FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("No bracket delimiter detected."));
+      FireLogEvent(TDatasourceLogLevelEnum.Normal, "No bracket delimiter detected.");
       return null;
     }
 
@@ -210,7 +210,7 @@ namespace RUCS2017DatasourceTextFile
       {
         // Check file for this fieldDelimiter
         int linesContainedDelimiter = File.ReadLines(mSettings.FileName, mSettings.Encoding).Count(l => l.Count(s => s == (char)Delimiter) > 0);
-        var ratio = (int)System.Math.Round(((double)100 * linesContainedDelimiter) / totalLines);
+        var ratio = (int)Math.Round(100.0 * linesContainedDelimiter / totalLines);
         FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .",
           Delimiter.ToString(), linesContainedDelimiter, totalLines, ratio, 50));
         if (ratio >= 50)
