@@ -206,17 +206,17 @@ namespace RUCS2017DatasourceTextFile
       // Decide which fielddelimiter to use
       int totalLines = File.ReadLines(mSettings.FileName, mSettings.Encoding).Count();
 
-      foreach (TTextFileDatasourceCommonFieldDelimiterEnum Delimiter in Enum.GetValues(typeof(TTextFileDatasourceCommonFieldDelimiterEnum)))
+      foreach (TTextFileDatasourceCommonFieldDelimiterEnum delimiter in Enum.GetValues(typeof(TTextFileDatasourceCommonFieldDelimiterEnum)))
       {
         // Check file for this fieldDelimiter
-        int linesContainedDelimiter = File.ReadLines(mSettings.FileName, mSettings.Encoding).Count(l => l.Count(s => s == (char)Delimiter) > 0);
+        int linesContainedDelimiter = File.ReadLines(mSettings.FileName, mSettings.Encoding).Count(l => l.Count(s => s == (char)delimiter) > 0);
         var ratio = (int)Math.Round(100.0 * linesContainedDelimiter / totalLines);
         FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .",
-          Delimiter.ToString(), linesContainedDelimiter, totalLines, ratio, 50));
+          delimiter.ToString(), linesContainedDelimiter, totalLines, ratio, 50));
         if (ratio >= 50)
         {
-          FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Common delimiter set: {0}", Delimiter.ToString()));
-          return (char)Delimiter;
+          FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("Common delimiter set: {0}", delimiter.ToString()));
+          return (char)delimiter;
         }
       }
       FireLogEvent(TDatasourceLogLevelEnum.Normal, string.Format("No field delimiter detected. Use default: {0}", TTextFileDatasourceCommonFieldDelimiterEnum.Comma.ToString()));
@@ -311,10 +311,10 @@ namespace RUCS2017DatasourceTextFile
             }
             else
             {
-              string end2 = line.Substring(pos);
-              if(end2!="")
+              string lastColumn = line.Substring(pos);
+              if(lastColumn!="")
               { 
-                columns.Add(end2);
+                columns.Add(lastColumn);
               }
               eof = true;
             }
